@@ -1,7 +1,6 @@
 using Autofac;
 using Jabra.NET.Sdk.Modules.EasyCallControl.Types;
 using Microsoft.VisualStudio.Threading;
-using SoftphoneIntegrationPartInterface;
 using System.Threading.Tasks;
 using Windows.ApplicationModel.Calls;
 using ZoomIntegration_Part.Utilities;
@@ -36,7 +35,7 @@ namespace ZoomIntegration_Part
         // selected inner manager as soon as it is created. This allows callers to set
         // configuration (e.g. Softphone, ActiveDeviceReady, UseNativeBt) at any time,
         // including before or after SetUseLegacy() is called.
-        private global::SoftphoneIntegrationPartInterface.ISoftphone cachedSoftphone;
+        private ISoftphone cachedSoftphone;
         private AsyncManualResetEvent cachedActiveDeviceReady;
         private bool cachedUseNativeBt;
         private bool cachedSetPresenceEnabled;
@@ -175,7 +174,7 @@ namespace ZoomIntegration_Part
             }
         }
 
-        public global::SoftphoneIntegrationPartInterface.ISoftphone Softphone
+        public ISoftphone Softphone
         {
             get
             {

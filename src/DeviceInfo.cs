@@ -14,6 +14,13 @@ namespace ZoomIntegration_Part
         public IDevice Device { get; }     // Contains the IDevice Jabra SDK usb device
         public IDeviceNotifier DeviceNotifier { get; }   // Contains the DeviceNotifier Jabra SDK usb device
 
+        public DeviceInfo(string name, string[] nameStrings, string deviceFriendlyName, Guid guid, int vid, int pid, string id, IDevice device, IDeviceNotifier deviceNotifier)
+            : base(name, nameStrings, deviceFriendlyName, guid, vid, pid, id, false)
+        {
+            Device = device;
+            DeviceNotifier = deviceNotifier;
+        }
+
         public override bool Match(object id)
         {
             // No match when the argument is not an IDeviceId or this entry holds no SDK device.

@@ -1,10 +1,6 @@
 using Autofac;
-using GN.Jabra.Core;
-using GN.Jabra.Logging;
 using GN.Jabra.Native;
 using GN.Jabra.Native.Windows;
-using GN.Jabra.Nuget.WebServices;
-using GN.Jabra.FirmwareUpdate.Utils;
 
 namespace ZoomIntegration_Part
 {

@@ -140,7 +140,7 @@ namespace ZoomIntegration_Part
                         await ActiveHeadsetAsNonNativeBT.RejectIncomingCallAsync();
                     }
 
-                    await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(hungUp: false);
+                    await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(ignoreOnHookEvents: false);
                     await ActiveHeadsetAsNonNativeBT.TeardownAsync();
                 }
             }
@@ -236,7 +236,7 @@ namespace ZoomIntegration_Part
             // because the device is being put back off hook rather than reset from scratch.
             if (!activeHeadset.IsNativeBluetoothDevice && !handleHookOnFailed)
             {
-                await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(hungUp: false);
+                await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(ignoreOnHookEvents: false);
             }
 
             if (legacyZoomState.offHook)
@@ -252,7 +252,7 @@ namespace ZoomIntegration_Part
                     // For a native Bluetooth call that is only now being started, the system call
                     // must be marked active and signal handling attached once the outgoing call
                     // exists.
-                    if (activeHeadset != null && activeHeadset.IsNativeBluetoothDevice && meetingState == CallState.NotStarted)
+                    if (activeHeadset != null && activeHeadset.IsNativeBluetoothDevice && meetingState == CallState.Ended)
                     {
                         ActiveHeadsetAsVoipCallControl.VoipPhoneCall.NotifyCallActive();
 
@@ -321,7 +321,7 @@ namespace ZoomIntegration_Part
                         LoggingHelper.Log(logger, "Reject incoming call", LegacyCallManager.ClassName, "SetActiveDeviceToIdleAsync");
                         await ActiveHeadsetAsNonNativeBT.RejectIncomingCallAsync();
                     }
-                    await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(hungUp: false);
+                    await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(ignoreOnHookEvents: false);
                 }
                 else
                 {
@@ -595,7 +595,7 @@ namespace ZoomIntegration_Part
 
                 bool? muteRequestedFromDevice = null;
                 if (muteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.Muted ||
-                    muteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.NotMuted)
+                    muteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.Unmuted)
                 {
                     muteRequestedFromDevice = muteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.Muted;
                 }
@@ -808,7 +808,7 @@ namespace ZoomIntegration_Part
                 }
                 else if (ActiveHeadsetAsNonNativeBT.deviceState.OngoingCalls > 0)
                 {
-                    await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(hungUp: true);
+                    await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(ignoreOnHookEvents: true);
                 }
                 else
                 {
@@ -853,7 +853,7 @@ namespace ZoomIntegration_Part
                     await action();
                     // Same native follow-up as in InitializeDeviceCallStateAsync: a newly started
                     // outgoing system call must be marked active and signal handling attached.
-                    if (activeHeadset != null && activeHeadset.IsNativeBluetoothDevice && meetingState == CallState.NotStarted)
+                    if (activeHeadset != null && activeHeadset.IsNativeBluetoothDevice && meetingState == CallState.Ended)
                     {
                         ActiveHeadsetAsVoipCallControl.VoipPhoneCall.NotifyCallActive();
                         activeHeadset.SetSignalHandler();
@@ -915,7 +915,7 @@ namespace ZoomIntegration_Part
                         return Task.CompletedTask;
                     };
                 }
-                else if (meetingState == CallState.NotStarted)
+                else if (meetingState == CallState.Ended)
                 {
                     LoggingHelper.Log(logger, "New outgoing voip call starting",
                         LegacyCallManager.ClassName, "SoftphoneOffHookGetAction");
@@ -1360,14 +1360,13 @@ namespace ZoomIntegration_Part
             public bool hold;
 
             /// <summary>
-            /// MuteUnmuting counts as in sync with an unmuted softphone, because the device is
-            /// already on the way there.
+            /// NoOngoingCalls counts as in sync with an unmuted softphone.
             /// </summary>
             public bool IsMuteStateInSync(MultiCallDeviceState d)
             {
                 if (( mute && d.MuteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.Muted) ||
-                    (!mute && d.MuteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.NotMuted) ||
-                    (!mute && d.MuteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.MuteUnmuting))
+                    (!mute && d.MuteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.Unmuted) ||
+                    (!mute && d.MuteState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.MuteState.NoOngoingCalls))
                 {
                     return true;
                 }
@@ -1375,13 +1374,13 @@ namespace ZoomIntegration_Part
             }
 
             /// <summary>
-            /// OnMute counts as not on hold when matched against the softphone.
+            /// NoOngoingCalls counts as not on hold when matched against the softphone.
             /// </summary>
             public bool IsHoldStateInSync(MultiCallDeviceState d)
             {
                 if ((hold && d.HoldState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.HoldState.OnHold) ||
                     (!hold && d.HoldState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.HoldState.NotOnHold) ||
-                    (!hold && d.HoldState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.HoldState.OnMute)
+                    (!hold && d.HoldState == Jabra.NET.Sdk.Modules.EasyCallControl.Types.HoldState.NoOngoingCalls)
                 )
                 {
                     return true;
@@ -1437,13 +1436,13 @@ namespace ZoomIntegration_Part
         }
 
         /// <summary>
-        /// Moves any started meeting to Ended and leaves NotStarted as it is, so a later off-hook
-        /// still creates a new system call.
+        /// Moves any started meeting to Ended (a meeting that never started is already Ended), so a
+        /// later off-hook still creates a new system call.
         /// </summary>
         public void ResetCallState()
         {
             LoggingHelper.Log(logger, "", LegacyCallManager.ClassName, "ResetCallState");
-            if (meetingState != CallState.NotStarted)
+            if (meetingState != CallState.Ended)
             {
                 meetingState = CallState.Ended;
             }

@@ -1,7 +1,5 @@
-using System.Windows.Forms;
 using System.Security.Principal;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
-using System.ComponentModel.Composition;
 
 namespace ZoomIntegration_Part
 {

@@ -1,7 +1,6 @@
 using System;
 using GNAudio.DeviceApis.Bluetooth;
 using GNAudio.DeviceApis.DeviceAbstractions;
-using SoftphoneIntegrationPartInterface;
 
 namespace ZoomIntegration_Part
 {
@@ -31,6 +30,24 @@ namespace ZoomIntegration_Part
                     return LeBtDevice.Address;
 
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// The entry starts with its first link; its id is the headset's Bluetooth address.
+        /// </summary>
+        public NativeBtDeviceInfo(String name, string[] nameStrings, string friendlyName, Guid guid, int vid, int pid, IDeviceId deviceId, IBluetoothDevice btDevice, bool isLeBluetooth)
+            : base(name, nameStrings, friendlyName, guid, vid, pid, btDevice.Address.ToString(), true)
+        {
+            if (isLeBluetooth)
+            {
+                LeBtDevice = btDevice;
+                LeBtDeviceId = deviceId;
+            }
+            else
+            {
+                ClassicBtDevice = btDevice;
+                ClassicBtDeviceId = deviceId;
             }
         }
 

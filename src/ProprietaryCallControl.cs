@@ -165,15 +165,15 @@ namespace ZoomIntegration_Part
 			{
                 // While the device reports hold, mute requests are dropped and 0 is returned, not
                 // the -1 of the normal path.
-                if(deviceState.HoldState == HoldState.On)
+                if(deviceState.HoldState == HoldState.OnHold)
 				{
                     LoggingHelper.Log(Logger, "Device on hold. Skip update.", ClassName, nameof(SetMicrophoneMuteAsync));
                     return 0;
                 }
 
-                // No request is sent when the stored device state already matches. An Unknown mute
+                // No request is sent when the stored device state already matches. A NoOngoingCalls mute
                 // state never matches, so a request is sent in that case.
-                if((deviceState.MuteState == MuteState.On && mute) || (deviceState.MuteState == MuteState.Off && !mute))
+                if((deviceState.MuteState == MuteState.Muted && mute) || (deviceState.MuteState == MuteState.Unmuted && !mute))
 				{
                     LoggingHelper.Log(Logger, $"Mute state of both SP and device already in sync ({(mute ? "muted" : "unmuted")}). Skip update", ClassName, nameof(SetMicrophoneMuteAsync));
                     return 0;
@@ -663,7 +663,7 @@ namespace ZoomIntegration_Part
                     // Raised outside the lock and only on paths that did not return early. An
                     // early return inside the try still runs the finally, but skips this line, so
                     // ignored updates raise no event.
-                    OnCallControlEvent(new CallControlEventArg(CallControlEvent.OngoingCalls, new OngoingCallsEventArgs(numCalls, wasDecremented)));
+                    OnCallControlEvent(new CallControlEventArg(ZoomIntegration_Part.CallControlEvent.OngoingCalls, new OngoingCallsEventArgs(numCalls, wasDecremented)));
                 }
                 catch (ObjectDisposedException)
                 {
@@ -732,11 +732,11 @@ namespace ZoomIntegration_Part
 
                         LoggingHelper.Log(Logger, $"DO NOT ignore mute signal. #ms>threshold = {currentSysTimeMs - ignoreMuteEventsUntilPointInTime}"  , ClassName, nameof(OnMuteUpdate));
 
-                        // Unknown is sent on as a null change, so listeners get the event but no
+                        // NoOngoingCalls is sent on as a null change, so listeners get the event but no
                         // mute or unmute direction.
-                        if (muteState != MuteState.Unknown)
+                        if (muteState != MuteState.NoOngoingCalls)
                         {
-                            muteChange = muteState == MuteState.On;
+                            muteChange = muteState == MuteState.Muted;
                         }
                     }
                     finally
@@ -747,8 +747,8 @@ namespace ZoomIntegration_Part
                         }
                     }
 
-                    // muteChange is still null here if the state was Unknown.
-                    OnCallControlEvent(new CallControlEventArg(CallControlEvent.Mute, muteChange));
+                    // muteChange is still null here if the state was NoOngoingCalls.
+                    OnCallControlEvent(new CallControlEventArg(ZoomIntegration_Part.CallControlEvent.Mute, muteChange));
                 }
                 catch (ObjectDisposedException)
                 {
@@ -813,10 +813,10 @@ namespace ZoomIntegration_Part
                             return;
                         }
 
-                        // An Unknown hold state gives a null change instead of a direction.
-                        if (holdState != HoldState.Unknown)
+                        // A NoOngoingCalls hold state gives a null change instead of a direction.
+                        if (holdState != HoldState.NoOngoingCalls)
                         {
-                            holdChange = holdState == HoldState.On;
+                            holdChange = holdState == HoldState.OnHold;
                         }
                     }
                     finally
@@ -827,7 +827,7 @@ namespace ZoomIntegration_Part
                         }
                     }
 
-                    OnCallControlEvent(new CallControlEventArg(CallControlEvent.Hold, holdChange));
+                    OnCallControlEvent(new CallControlEventArg(ZoomIntegration_Part.CallControlEvent.Hold, holdChange));
                 }
                 catch (ObjectDisposedException)
                 {
@@ -897,7 +897,7 @@ namespace ZoomIntegration_Part
                         }
                     }
 
-                    OnCallControlEvent(new CallControlEventArg(CallControlEvent.Ringer, ringState));
+                    OnCallControlEvent(new CallControlEventArg(ZoomIntegration_Part.CallControlEvent.Ringer, ringState));
                 }
                 catch (ObjectDisposedException)
                 {
@@ -969,7 +969,7 @@ namespace ZoomIntegration_Part
                         }
                     }
 
-                    OnCallControlEvent(new CallControlEventArg(CallControlEvent.Swap, null));
+                    OnCallControlEvent(new CallControlEventArg(ZoomIntegration_Part.CallControlEvent.Swap, null));
                 }
                 catch (ObjectDisposedException)
                 {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using GN.Jabra.Core;
 using ZoomIntegration_Part.Utilities;
 
 namespace ZoomIntegration_Part

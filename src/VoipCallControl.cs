@@ -115,7 +115,7 @@ namespace ZoomIntegration_Part
             VoipPhoneCall.AnswerRequested += (sender, args) =>
             {
                 LoggingHelper.Log(Logger, $"{ClassName}.[{nameof(VoipPhoneCall.AnswerRequested)}], same sender: {sender == VoipPhoneCall}");
-                OnVoipSignal(CallControlEvent.AnswerRequested, args);
+                OnVoipSignal(ZoomIntegration_Part.CallControlEvent.AnswerRequested, args);
             };
 
             VoipPhoneCall.EndRequested += (sender, args) =>
@@ -143,7 +143,7 @@ namespace ZoomIntegration_Part
 
                         // The event is raised only after the queue is released, so handlers of
                         // EndRequested can queue further work without waiting on this action.
-                        OnCallControlEvent(new CallControlEventArg(CallControlEvent.EndRequested, args));
+                        OnCallControlEvent(new CallControlEventArg(ZoomIntegration_Part.CallControlEvent.EndRequested, args));
                     }
                     catch (Exception e)
                     {
@@ -160,19 +160,19 @@ namespace ZoomIntegration_Part
             VoipPhoneCall.RejectRequested += (sender, args) =>
             {
                 LoggingHelper.Log(Logger, $"{ClassName}.[{nameof(VoipPhoneCall.RejectRequested)}], same sender: {sender == VoipPhoneCall}");
-                OnVoipSignal(CallControlEvent.RejectRequested, args);
+                OnVoipSignal(ZoomIntegration_Part.CallControlEvent.RejectRequested, args);
             };
 
             VoipPhoneCall.HoldRequested += (sender, args) =>
             {
                 LoggingHelper.Log(Logger, $"{ClassName}.[{nameof(VoipPhoneCall.HoldRequested)}], same sender: {sender == VoipPhoneCall}, State: {args.State}");
-                OnVoipSignal(CallControlEvent.HoldRequested, args);
+                OnVoipSignal(ZoomIntegration_Part.CallControlEvent.HoldRequested, args);
             };
 
             VoipPhoneCall.ResumeRequested += (sender, args) =>
             {
                 LoggingHelper.Log(Logger, $"{ClassName}.[{nameof(VoipPhoneCall.ResumeRequested)}], same sender: {sender == VoipPhoneCall}, State: {args.State}");
-                OnVoipSignal(CallControlEvent.ResumeRequested, args);
+                OnVoipSignal(ZoomIntegration_Part.CallControlEvent.ResumeRequested, args);
             };
         }
 

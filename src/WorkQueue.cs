@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using GN.Jabra.Core;
 using Microsoft.VisualStudio.Threading;
 using ZoomIntegration_Part.Utilities;
 

@@ -159,7 +159,7 @@ namespace ZoomIntegration_Part
                             LoggingHelper.Log(_logger,
                                 $"Last operation for callId={callId}: {lastOperation}",
                                 ClassName,
-                                member: nameof(SetHookOn));
+                                memberName: nameof(SetHookOn));
 
                             if (lastOperation.PropertyName.Equals("Ring") &&
                                 lastOperation.OldValue == true &&
@@ -172,13 +172,13 @@ namespace ZoomIntegration_Part
 
                     LoggingHelper.Log(_logger, $"Call (with CallId={callId} and CallType={endCallType}) has ended and has been removed from ongoing calls collection.",
                         ClassName,
-                        member: nameof(SetHookOn));
+                        memberName: nameof(SetHookOn));
                 }
                 else
                 {
                     LoggingHelper.Log(_logger, $"No ongoing call found with callId={callId} when trying to set hook on.",
                         ClassName,
-                        member: nameof(SetHookOn));
+                        memberName: nameof(SetHookOn));
                 }
 
                 _sipConnectedCallsCount = _ongoingCalls.Values.Count(c => c.OffHook);
@@ -443,13 +443,13 @@ namespace ZoomIntegration_Part
         }
 
         /// <summary>
-        /// Takes _lock through DetermineSoftphoneMuteState. A device reporting NoState counts as in
+        /// Takes _lock through DetermineSoftphoneMuteState. A device reporting NoOngoingCalls counts as in
         /// sync only while the softphone is unmuted.
         /// </summary>
         public bool IsMuteStateInSync(MultiCallDeviceState otherState)
         {
             bool isMuted = DetermineSoftphoneMuteState();
-            if ((isMuted && otherState.MuteState == MuteState.Muted) || (!isMuted && otherState.MuteState == MuteState.UnMuted) || (!isMuted && otherState.MuteState == MuteState.NoState))
+            if ((isMuted && otherState.MuteState == MuteState.Muted) || (!isMuted && otherState.MuteState == MuteState.Unmuted) || (!isMuted && otherState.MuteState == MuteState.NoOngoingCalls))
             {
                 return true;
             }
@@ -458,9 +458,9 @@ namespace ZoomIntegration_Part
 
         public bool IsHoldStateInSync(MultiCallDeviceState otherState)
         {
-            // Same rule as mute: NoState matches only a softphone that is not held.
+            // Same rule as mute: NoOngoingCalls matches only a softphone that is not held.
             bool isOnHold = DetermineSoftphoneHeldState();
-            if ((isOnHold && otherState.HoldState == HoldState.Held) || (!isOnHold && otherState.HoldState == HoldState.Resumed) || (!isOnHold && otherState.HoldState == HoldState.NoState))
+            if ((isOnHold && otherState.HoldState == HoldState.OnHold) || (!isOnHold && otherState.HoldState == HoldState.NotOnHold) || (!isOnHold && otherState.HoldState == HoldState.NoOngoingCalls))
             {
                 return true;
             }
@@ -534,7 +534,7 @@ namespace ZoomIntegration_Part
                     LoggingHelper.Log(_logger,
                         $"No active calls found. Return default value ({DEFAULT_MUTE_STATE}) instead.",
                         className: ClassName,
-                        member: nameof(DetermineSoftphoneMuteState));
+                        memberName: nameof(DetermineSoftphoneMuteState));
 
                     return DEFAULT_MUTE_STATE;
                 }
@@ -602,7 +602,7 @@ namespace ZoomIntegration_Part
                 LoggingHelper.LogDebug(_logger,
                     $"Softphone's mute state = {muteState}",
                     className: ClassName,
-                    member: nameof(DetermineSoftphoneMuteState));
+                    memberName: nameof(DetermineSoftphoneMuteState));
 
                 return muteState;
             }
