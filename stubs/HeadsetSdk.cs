@@ -312,7 +312,7 @@ namespace Jabra.NET.Sdk
         }
 
         // Buttons, pressed by the driver as the user would.
-        public void PressAccept() => Change(() => { if (ring != null) Answer(true, false); else if (callsHeld.Count == 0) AddCall(); });
+        public void PressAccept() => Change(() => Answer(true, false));
         public void PressReject() => Change(() => Answer(false, false));
         public void PressEnd() => Change(EndActiveCall);
         public void PressMute() => Change(() => SetMute(!muted));
