@@ -16,7 +16,7 @@ using ZoomIntegration_Part;
 static class Program
 {
     private const string Help = @"Host actions (optional call id for a multi-call client):
-  answer|end|reject|hold|unhold|mute|unmute|flash [callId]   connect   disconnect   quit
+  answer|end|reject|hold|unhold|mute|unmute [callId]   flash   connect   disconnect   quit
   sleep <ms>                                 lets a replayed line wait for the one before
 Zoom client:
   zoom ring | zoom dial                      a call rings in Zoom / the user starts one
