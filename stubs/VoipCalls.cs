@@ -80,6 +80,9 @@ namespace Windows.ApplicationModel.Calls
 
         public VoipPhoneCallState State { get; private set; }
 
+        /// <summary>Whether the app listens to the user's requests on this call yet.</summary>
+        public bool Listened => ResumeRequested != null;
+
         public event EventHandler<CallAnswerEventArgs> AnswerRequested;
         public event EventHandler<CallStateChangeEventArgs> EndRequested;
         public event EventHandler<CallRejectEventArgs> RejectRequested;

@@ -99,7 +99,7 @@ namespace ZoomIntegration_Part.Tests
             var coordinator = VoipCallCoordinator.GetDefault();
 
             string call = ZoomClient.Ring();
-            World.Until(() => coordinator.CurrentCall?.State == VoipPhoneCallState.Incoming, "Windows incoming call");
+            World.Until(() => coordinator.CurrentCall?.State == VoipPhoneCallState.Incoming && coordinator.CurrentCall.Listened, "Windows incoming call");
             coordinator.CurrentCall.RequestAnswer();
             World.Until(() => World.Call(call)?.Status == ZoomAudioCmdData.OffHook, "answered in Zoom");
             World.Until(() => coordinator.CurrentCall.State == VoipPhoneCallState.Active, "Windows call active");
@@ -123,7 +123,7 @@ namespace ZoomIntegration_Part.Tests
             World.Until(() => World.Calls().Length == 0, "ended in Zoom");
 
             ZoomClient.Ring();
-            World.Until(() => coordinator.CurrentCall.State == VoipPhoneCallState.Incoming, "rings again");
+            World.Until(() => coordinator.CurrentCall.State == VoipPhoneCallState.Incoming && coordinator.CurrentCall.Listened, "rings again");
             coordinator.CurrentCall.RequestReject();
             World.Until(() => World.Calls().Length == 0, "rejected in Zoom");
         }
