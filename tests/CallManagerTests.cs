@@ -74,7 +74,7 @@ namespace ZoomIntegration_Part.Tests
             string first = RingAndAnswerOnHeadset(1);
             string second = RingAndAnswerOnHeadset(2);
 
-            World.AfterInitialUpdates(headset);
+            World.AfterInitialUpdates();
             headset.PressSwap();
             World.Until(() => World.Call(first).Status == ZoomAudioCmdData.OffHook && World.Call(second).Status == ZoomAudioCmdData.Hold, "swapped in Zoom");
             World.Until(() => !headset.ActiveCallHeld, "headset has an active call");

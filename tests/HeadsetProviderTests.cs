@@ -40,7 +40,7 @@ namespace ZoomIntegration_Part.Tests
             headset.PressHold();
             World.Until(() => World.Calls().Single().Status == ZoomAudioCmdData.Hold, "headset's hold in Zoom");
             World.Settle();
-            World.AfterInitialUpdates(headset);
+            World.AfterInitialUpdates();
             headset.PressSwap();
             World.Until(() => World.Calls().Single().Status == ZoomAudioCmdData.OffHook, "headset's swap resumes in Zoom");
             World.Settle();

@@ -106,13 +106,15 @@ namespace ZoomIntegration_Part.Tests
         public static void Settle() => Until(() => !softphone.AudioCmdRxQueueHasWorkLeft(), "Zoom's commands taken");
 
         /// <summary>
-        /// A headset's first update of each kind after it is made active is ignored for a second;
-        /// a swap, which has no first value, waits that second out.
+        /// A headset's first update of each kind after it is made active is ignored for a second,
+        /// counted from before the plug-in marks the headset ready; a swap, which has no first
+        /// value, waits that second out.
         /// </summary>
-        public static void AfterInitialUpdates(StandInDevice headset)
+        public static void AfterInitialUpdates()
         {
-            var created = headset.Requests.Last(r => r.Request == "CreateMultiCallControl").At;
-            Until(() => DateTime.UtcNow - created > TimeSpan.FromMilliseconds(1100), "initial updates window over");
+            Until(() => CallManager.ActiveDeviceReady?.IsSet == true, "active headset ready");
+            var ready = DateTime.UtcNow;
+            Until(() => DateTime.UtcNow - ready > TimeSpan.FromMilliseconds(1100), "initial updates window over");
         }
 
         public static bool Requested(StandInDevice device, string request) => device.Requests.Any(r => r.Request == request);
