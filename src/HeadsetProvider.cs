@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Autofac;
 using GNAudio.DeviceApis.Bluetooth;
@@ -39,6 +41,7 @@ namespace ZoomIntegration_Part
         private CallControl activeControl;
         private ZoomBTDeviceStatus status;
         private DevicePropertyMonitor propertyMonitor;
+        private bool lastActiveWasNativeBt;
         private bool disposed;
 
         private ISoftphone Softphone => callManager.Softphone;
@@ -220,7 +223,8 @@ namespace ZoomIntegration_Part
         }
 
         /// <summary>
-        /// The active headset's endpoint is known only now: its call control and Zoom get it.
+        /// The active headset's endpoint is known only now: its call control, Zoom and the status Zoom
+        /// is told get it.
         /// </summary>
         private void OnGuidChanged(object sender, GuidChangedEventArgs args)
         {
@@ -230,6 +234,10 @@ namespace ZoomIntegration_Part
             }
             (activeControl as VoipCallControl)?.SetAudioEndpoint(activeInfo.Name, activeInfo.GuidToString);
             RegisterWithZoom(activeInfo);
+            if (status != null)
+            {
+                status.DeviceGUID = activeInfo.GuidToString;
+            }
         }
         #endregion
 
@@ -272,7 +280,18 @@ namespace ZoomIntegration_Part
             }
 
             callManager.UseNativeBt = control.IsNativeBluetoothDevice;
-            await callManager.SetHeadsetAsync(control);
+            if (lastActiveWasNativeBt && !control.IsNativeBluetoothDevice)
+            {
+                // Zoom's commands went to the legacy manager while a native Bluetooth headset was
+                // active; the multi-call manager reads Zoom's calls again.
+                callManager.UpdateIntegrationState(true, true);
+            }
+            lastActiveWasNativeBt = control.IsNativeBluetoothDevice;
+            Task setting = callManager.SetHeadsetAsync(control);
+            // A ring for Zoom's incoming call lasts until the user answers it on the headset; the
+            // activation goes on once the headset rings, so the headset's answer reaches the call manager.
+            IObservable<bool> ringState = (control as IProprietaryCallControl)?.MultiCallControl.RingState;
+            await (ringState == null ? setting : Task.WhenAny(setting, ringState.FirstAsync(ringing => ringing).ToTask()));
             await callManager.IgnoreAllInitialDeviceUpdateEventsAsync();
             callManager.ActiveDeviceReady?.Set();
 

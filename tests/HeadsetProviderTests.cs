@@ -59,6 +59,32 @@ namespace ZoomIntegration_Part.Tests
         }
 
         [Fact]
+        public void HeadsetPluggedInWhileZoomRingsIsRegisteredAndAnswersTheRingOnce()
+        {
+            World.Connect(multiCall: false);
+            ZoomClient.Ring();
+            var headset = World.AddHeadset("Evolve", "1");
+            World.Until(() => headset.Ringing && ZoomClient.RegisteredDevice.StartsWith("Evolve|"), "headset rings, registered with Zoom");
+
+            headset.PressAccept();
+            World.Until(() => World.Calls().Single().Status == ZoomAudioCmdData.OffHook, "answered in Zoom");
+            World.Settle();
+            Assert.False(World.Requested(headset, "StartCall"));
+            Assert.Equal(1, headset.Calls);
+        }
+
+        [Fact]
+        public void StatusTakesTheGuidOfAnEndpointFoundAfterActivation()
+        {
+            World.Connect(multiCall: false);
+            Headsets.AddHeadset("Evolve", 0x1234, 0x2001, "1", null);
+            World.Until(() => ZoomClient.LastStatus.Contains("name=Evolve"), "status sent");
+
+            var guid = World.AddEndpoints("Evolve", null);
+            World.Until(() => ZoomClient.LastStatus.Contains($"guid={guid}"), "status carries the endpoint's GUID");
+        }
+
+        [Fact]
         public void BatteryAndLinkBehindADongleReachZoomAndRemovalClearsThem()
         {
             World.Connect(multiCall: false);
@@ -155,6 +181,24 @@ namespace ZoomIntegration_Part.Tests
             Assert.Same(control, World.CallManager.Headset);
             BluetoothRadio.Remove(le);
             World.Until(() => World.CallManager.Headset == null, "headset gone with its last link");
+        }
+
+        [Fact]
+        public void VendorHeadsetAfterABluetoothOneFollowsZoomsCallsOfAMultiCallClient()
+        {
+            World.Connect(multiCall: true);
+            string call = ZoomClient.Dial();
+            World.Settle();
+            var bud = BluetoothRadio.AddClassic("Bud", "001122AABBCC", 0x1234, 0x3000);
+            World.Until(() => World.CallManager.Headset?.Name == "Bud", "Bud active");
+            ZoomClient.Act(ZoomClient.OnHook, call);
+            World.Settle();
+
+            BluetoothRadio.Remove(bud);
+            World.Until(() => World.CallManager.Headset == null, "Bud gone");
+            var headset = World.AddHeadset("Evolve", "1");
+            World.Until(() => ZoomClient.RegisteredDevice.StartsWith("Evolve|"), "vendor headset active");
+            Assert.False(World.Requested(headset, "StartCall"));
         }
 
         [Fact]
