@@ -284,7 +284,8 @@ namespace ZoomIntegration_Part
 
         /// <summary>
         /// A ringing call that ends is rejected on the headset; a connected one is ended there
-        /// (all of the headset's calls when Zoom has none left).
+        /// (all of the headset's calls when Zoom has none left). Once the headset's ring is over,
+        /// it takes the mute and hold of Zoom's calls.
         /// </summary>
         public Task<int> FromSoftphoneOnHookAsync(string callId)
         {
@@ -302,10 +303,13 @@ namespace ZoomIntegration_Part
                     LoggingHelper.Log(logger, $"Reject incoming call {callId} ({endedCallType})", ClassName);
                     headsetRingingCallId = null;
                     actions.Add(device.RejectIncomingCallAsync);
+                    AddMuteAndHoldSyncActions(device, actions);
                     return DELAY_HANDLING_NEXT_SOFTPHONE_CMD_AFTER_SETTING_DEVICE_REJECT;
                 }
                 if (endedCallType == EndedCallType.IncomingCall)
                 {
+                    // The ring was rejected on the headset: it takes Zoom's state again.
+                    AddMuteAndHoldSyncActions(device, actions);
                     return 0;
                 }
 

@@ -58,9 +58,6 @@ namespace ZoomIntegration_Part
                     return;
                 }
 
-                ApiWrapper.OnAudioResponseDataChange += OnAudioResponseDataChange;
-                ApiWrapper.OnMultiCallAudioResponseDataChange += OnMultiCallAudioResponseDataChange;
-
                 ApiWrapper.GetZoomClientVersion(out string version);
                 bool multiCall = ApiWrapper.EnableMultiCallControl() == ZoomSdkErrorCode.Success;
                 ((CallManagerSelector)CallManager).SetUseLegacy(!multiCall);
@@ -71,6 +68,9 @@ namespace ZoomIntegration_Part
                 audioCmdRxQueue = IocContainer.Container.Resolve<IWorkQueue>();
                 audioCmdRxQueue.Owner = ClassName;
                 audioCmdRxQueue.Start();
+                // Zoom's responses are taken once the queue that runs them is there.
+                ApiWrapper.OnAudioResponseDataChange += OnAudioResponseDataChange;
+                ApiWrapper.OnMultiCallAudioResponseDataChange += OnMultiCallAudioResponseDataChange;
 
                 HeadsetProvider = IocContainer.Container.Resolve<IHeadsetProvider>();
                 HeadsetProvider.StartAsync().GetAwaiter().GetResult();
@@ -99,6 +99,7 @@ namespace ZoomIntegration_Part
                 HeadsetProvider?.Dispose();
                 HeadsetProvider = null;
                 CallManager.Softphone = null;
+                CallManager.ResetCallState();
 
                 audioCmdRxQueue?.Dispose();
                 audioCmdRxQueue = null;

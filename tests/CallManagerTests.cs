@@ -109,6 +109,27 @@ namespace ZoomIntegration_Part.Tests
         }
 
         [Fact]
+        public void ZoomsMuteDuringASecondRingReachesTheHeadsetOnceTheRingIsOver()
+        {
+            ConnectWithHeadset();
+            string first = RingAndAnswerOnHeadset(1);
+
+            string second = ZoomClient.Ring();
+            World.Until(() => headset.Ringing, "headset rings");
+            ZoomClient.Act(ZoomClient.Mute, first);
+            World.Settle();
+            headset.PressReject();
+            World.Until(() => World.Call(second) == null && headset.Muted, "rejected in Zoom, headset muted");
+
+            string third = ZoomClient.Ring();
+            World.Until(() => headset.Ringing, "headset rings again");
+            ZoomClient.Act(ZoomClient.UnMute, first);
+            World.Settle();
+            ZoomClient.Act(ZoomClient.OnHook, third);
+            World.Until(() => !headset.Ringing && !headset.Muted, "ring ended in Zoom, headset unmuted");
+        }
+
+        [Fact]
         public void RejectingARingOnTheHeadsetRejectsItInZoom()
         {
             ConnectWithHeadset();

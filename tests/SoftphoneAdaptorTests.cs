@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autofac;
+using GNAudio.DeviceApis.Bluetooth;
 using Stubs;
+using Windows.ApplicationModel.Calls;
 using Xunit;
 
 namespace ZoomIntegration_Part.Tests
@@ -90,6 +92,23 @@ namespace ZoomIntegration_Part.Tests
             softphone.EndCall();
             Assert.Null(World.Call(first));
             World.Until(() => softphone.CallManager.ZoomState.OngoingCallsCount == 1, "the call manager saw the calls");
+        }
+
+        [Fact]
+        public void AfterAReconnectABluetoothHeadsetGetsANewWindowsCallForZoomsCall()
+        {
+            var softphone = World.Connect(multiCall: false);
+            World.AddEndpoints("Bud", "001122AABBCC");
+            BluetoothRadio.AddClassic("Bud", "00:11:22:AA:BB:CC", 0x1234, 0x3000);
+            World.Until(() => ZoomClient.RegisteredDevice.StartsWith("Bud|"), "registered with Zoom");
+            var coordinator = VoipCallCoordinator.GetDefault();
+            ZoomClient.Dial();
+            World.Until(() => coordinator.CurrentCall?.State == VoipPhoneCallState.Active, "Windows call active");
+            var first = coordinator.CurrentCall;
+
+            softphone.Disconnect();
+            softphone.Connect();
+            World.Until(() => coordinator.CurrentCall != first && coordinator.CurrentCall.State == VoipPhoneCallState.Active, "a new Windows call");
         }
 
         [Fact]
