@@ -111,20 +111,22 @@ static call *find_call(const char *id)
     return NULL;
 }
 
-static call *first_call(int ring, int connected)
+/* The first ringing call, or else the first off-hook one that is held or not, as asked. */
+static call *first_call(int ring, int held)
 {
     int i;
     for (i = 0; i < call_count; i++)
-        if ((ring && calls[i].ring) || (connected && calls[i].off_hook && !calls[i].held && !calls[i].ring))
+        if (ring ? calls[i].ring : calls[i].off_hook && !calls[i].ring && calls[i].held == held)
             return &calls[i];
     return NULL;
 }
 
 /* A single-call client has no call ids: a command goes to the ringing call when it answers,
- * else to the connected one, else to the ringing or first one. */
+ * else to the connected one, else to an off-hook (held) one, else to the ringing or first one. */
 static call *single_call_target(int status)
 {
     call *c = status == OFF_HOOK ? first_call(1, 0) : NULL;
+    if (!c) c = first_call(0, 0);
     if (!c) c = first_call(0, 1);
     if (!c) c = first_call(1, 0);
     return c ? c : (call_count ? &calls[0] : NULL);
