@@ -20,7 +20,8 @@ static class Program
   sleep <ms>                                 lets a replayed line wait for the one before
 Zoom client:
   zoom ring | zoom dial                      a call rings in Zoom / the user starts one
-  zoom answer|end|mute|unmute|hold|unhold|hookonfailed [callId]
+  zoom answer|end|mute|unmute|hold|unhold [callId]
+  zoom hookonfailed [callId]                 the plug-in's next hang-up of that call fails
   zoom calls                                 the client's call table
   zoom single | zoom multi | zoom stop | zoom start   (before connect)
 Vendor headsets (quote names with spaces):

@@ -44,7 +44,10 @@ namespace Stubs
         /// <summary>The user starts a call in the client; returns its call id.</summary>
         public static string Dial() => NewCall(true);
 
-        /// <summary>The user acts on a call (OffHook answers, OnHook ends); a null id means the client's current call.</summary>
+        /// <summary>
+        /// The user acts on a call (OffHook answers, OnHook ends; HookOnFailed makes the plug-in's
+        /// next OnHook for it fail); a null id means the client's current call.
+        /// </summary>
         public static bool Act(int status, string callId = null) => zoomclient_act(status, callId) != 0;
 
         /// <summary>"name|guid|vid|pid" of the audio device registered with the client.</summary>

@@ -43,7 +43,7 @@ typedef void (*multi_call_audio_callback)(const multi_call_audio_response *);
 #define MAX_REPORTS 16
 #define TEXT 256
 
-typedef struct { char id[16]; int ring, off_hook, held, muted; } call;
+typedef struct { char id[16]; int ring, off_hook, held, muted, hook_on_fails; } call;
 typedef struct { int status; char call_id[16]; } report;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -183,7 +183,7 @@ static void apply(int status, call *c)
         queue_report(UNHOLD, c);
         break;
     case HOOK_ON_FAILED:
-        queue_report(HOOK_ON_FAILED, c);
+        c->hook_on_fails = 1;
         break;
     }
 }
@@ -203,7 +203,10 @@ static void command(int status, const char *call_id)
         say("not initialized, %s ignored%s", command_names[status], "");
     else if (!c)
         say("no such call, %s ignored%s", command_names[status], "");
-    else if (status != RING_ON && status != RING_OFF && status != OUTGOING_CALL)
+    else if (status == ON_HOOK && c->hook_on_fails) {
+        c->hook_on_fails = 0;
+        queue_report(HOOK_ON_FAILED, c);
+    } else if (status != RING_ON && status != RING_OFF && status != OUTGOING_CALL)
         apply(status, c);
     pthread_mutex_unlock(&lock);
     send_reports();
@@ -337,7 +340,8 @@ int zoomclient_new_call(int outgoing, char *id, int size)
     return c != NULL;
 }
 
-/* The user answers (OffHook), ends (OnHook), mutes, holds or resumes a call in the client. */
+/* The user answers (OffHook), ends (OnHook), mutes, holds or resumes a call in the client;
+ * HookOnFailed makes the plug-in's next OnHook for the call fail. */
 int zoomclient_act(int status, const char *call_id)
 {
     call *c;

@@ -111,6 +111,25 @@ namespace ZoomIntegration_Part.Tests
             World.Until(() => coordinator.CurrentCall != first && coordinator.CurrentCall.State == VoipPhoneCallState.Active, "a new Windows call");
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void HangUpThatFailsInZoomTakesTheHeadsetBackIntoTheCall(bool multiCall)
+        {
+            World.Connect(multiCall);
+            var headset = World.AddHeadset("Evolve", "1");
+            World.Until(() => ZoomClient.RegisteredDevice.StartsWith("Evolve|"), "headset active");
+            string call = ZoomClient.Dial();
+            World.Until(() => headset.Calls == 1, "call on the headset");
+            World.Settle();
+
+            ZoomClient.Act(ZoomClient.HookOnFailed, call);
+            World.Settle();
+            headset.PressEnd();
+            World.Until(() => headset.Requests.Count(r => r.Request == "StartCall") == 2 && headset.Calls == 1, "headset back in the call");
+            Assert.Equal(ZoomAudioCmdData.OffHook, World.Call(call).Status);
+        }
+
         [Fact]
         public void ZoomsChangedAudioDeviceIsToldToTheHost()
         {
