@@ -11,12 +11,12 @@ using NAudio.CoreAudioApi.Interfaces;
 
 namespace NAudio.CoreAudioApi
 {
-    public enum DataFlow { Render, Capture, All }
+    public enum DataFlow { Render, Capture }
 
     [Flags]
-    public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 8, All = 15 }
+    public enum DeviceState { Active = 1, NotPresent = 4 }
 
-    public enum Role { Console, Multimedia, Communications }
+    public enum Role { }
 
     public struct PropertyKey
     {
@@ -82,20 +82,19 @@ namespace NAudio.CoreAudioApi
         internal MMDevice(string id, string friendlyName, DataFlow flow, DeviceState state)
         {
             ID = id;
-            FriendlyName = friendlyName;
+            DeviceFriendlyName = friendlyName;
             DataFlow = flow;
             State = state;
             AudioEndpointVolume = new AudioEndpointVolume(friendlyName);
         }
 
         public string ID { get; }
-        public string FriendlyName { get; }
-        public string DeviceFriendlyName => FriendlyName;
+        public string DeviceFriendlyName { get; }
         public DataFlow DataFlow { get; }
         public DeviceState State { get; internal set; }
         public PropertyStore Properties { get; } = new PropertyStore();
         public AudioEndpointVolume AudioEndpointVolume { get; }
-        public override string ToString() => FriendlyName;
+        public override string ToString() => DeviceFriendlyName;
     }
 
     public class MMDeviceCollection : IEnumerable<MMDevice>
@@ -111,7 +110,7 @@ namespace NAudio.CoreAudioApi
     public class MMDeviceEnumerator : IDisposable
     {
         public MMDeviceCollection EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState stateMask) =>
-            new MMDeviceCollection(AudioEndpoints.All.Where(d => (dataFlow == DataFlow.All || d.DataFlow == dataFlow) && (d.State & stateMask) != 0).ToList());
+            new MMDeviceCollection(AudioEndpoints.All.Where(d => d.DataFlow == dataFlow && (d.State & stateMask) != 0).ToList());
 
         public int RegisterEndpointNotificationCallback(IMMNotificationClient client) => AudioEndpoints.Register(client, true);
 
@@ -133,7 +132,7 @@ namespace NAudio.CoreAudioApi
         public static List<MMDevice> All { get { lock (sync) { return endpoints.ToList(); } } }
 
         /// <summary>Adds an endpoint whose id carries the GUID, as "{0.0.0.00000000}.{guid}" for render, "{0.0.1.00000000}.{guid}" for capture.</summary>
-        public static MMDevice Add(string friendlyName, DataFlow flow, Guid guid, DeviceState state = DeviceState.Active, string instanceId = null)
+        public static MMDevice Add(string friendlyName, DataFlow flow, Guid guid, DeviceState state, string instanceId)
         {
             var device = new MMDevice($"{{0.0.{(flow == DataFlow.Capture ? 1 : 0)}.00000000}}.{guid:B}", friendlyName, flow, state);
             if (instanceId != null)
@@ -167,7 +166,7 @@ namespace NAudio.CoreAudioApi
             registered.ForEach(c => c.OnDeviceStateChanged(device.ID, state));
         }
 
-        public static IReadOnlyList<MMDevice> Find(string friendlyName) => All.Where(d => d.FriendlyName == friendlyName).ToList();
+        public static IReadOnlyList<MMDevice> Find(string friendlyName) => All.Where(d => d.DeviceFriendlyName == friendlyName).ToList();
 
         internal static int Register(IMMNotificationClient client, bool add)
         {
@@ -192,9 +191,5 @@ namespace NAudio.CoreAudioApi.Interfaces
     public interface IMMNotificationClient
     {
         void OnDeviceStateChanged(string deviceId, DeviceState newState);
-        void OnDeviceAdded(string pwstrDeviceId);
-        void OnDeviceRemoved(string deviceId);
-        void OnDefaultDeviceChanged(DataFlow flow, Role role, string defaultDeviceId);
-        void OnPropertyValueChanged(string pwstrDeviceId, PropertyKey key);
     }
 }

@@ -31,7 +31,6 @@ namespace GNAudio.DeviceApis.Bluetooth
 
     public interface IBluetoothDevice
     {
-        string Name { get; }
         BluetoothAddress Address { get; }
     }
 

@@ -19,7 +19,7 @@ using Jabra.NET.Sdk.Properties;
 
 namespace Jabra.NET.Sdk.Core.Types
 {
-    public enum LogLevel { Debug, Info, Error }
+    public enum LogLevel { Info, Error }
 
     public enum DeviceType { Headset, Dongle }
 

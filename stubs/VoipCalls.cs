@@ -7,7 +7,7 @@ using System;
 
 namespace Windows.ApplicationModel.Calls
 {
-    public enum VoipPhoneCallMedia { None, Audio, Video }
+    public enum VoipPhoneCallMedia { Audio }
 
     public enum VoipPhoneCallState { Ended, Held, Active, Incoming, Outgoing }
 

@@ -15,11 +15,11 @@ namespace Stubs
         [DllImport(Library, EntryPoint = "zoomclient_set_running")]
         public static extern void SetRunning(bool running);
 
-        /// <summary>False makes it a single-call client, which refuses multi-call control.</summary>
         /// <summary>A new client: no calls, no device, no status, running and multi-call capable.</summary>
         [DllImport(Library, EntryPoint = "zoomclient_reset")]
         public static extern void Reset();
 
+        /// <summary>False makes it a single-call client, which refuses multi-call control.</summary>
         [DllImport(Library, EntryPoint = "zoomclient_set_multi_call")]
         public static extern void SetMultiCall(bool multiCall);
 
