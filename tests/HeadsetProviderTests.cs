@@ -64,7 +64,7 @@ namespace ZoomIntegration_Part.Tests
             World.Connect(multiCall: false);
             ZoomClient.Ring();
             var headset = World.AddHeadset("Evolve", "1");
-            World.Until(() => headset.Ringing && ZoomClient.RegisteredDevice.StartsWith("Evolve|"), "headset rings, registered with Zoom");
+            World.Until(() => headset.Ringing && World.ActiveHeadset.deviceState.Ring && ZoomClient.RegisteredDevice.StartsWith("Evolve|"), "headset rings, registered with Zoom");
 
             headset.PressAccept();
             World.Until(() => World.Calls().Single().Status == ZoomAudioCmdData.OffHook, "answered in Zoom");
