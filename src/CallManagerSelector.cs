@@ -148,6 +148,7 @@ namespace ZoomIntegration_Part
                 if (selectedCallManager == null)
                 {
                     LoggingHelper.Log(logger, "Manager accessed before SetUseLegacy() - defaulting to legacy manager", ClassName, "Current");
+                    UseLegacy = true;
                     SelectManager(true); // Default to legacy as safest choice
                 }
                 return selectedCallManager;
@@ -200,8 +201,9 @@ namespace ZoomIntegration_Part
             {
                 cachedUseNativeBt = value;
                 // Once a manager is chosen, re-evaluate; a newly selected manager already
-                // received UseNativeBt via cachedUseNativeBt.
-                if (selectionMade && !ApplySelection() && selectedCallManager != null)
+                // received UseNativeBt via cachedUseNativeBt. A manager defaulted to before
+                // SetUseLegacy gets the value directly.
+                if ((!selectionMade || !ApplySelection()) && selectedCallManager != null)
                 {
                     selectedCallManager.UseNativeBt = value;
                 }

@@ -165,6 +165,15 @@ namespace ZoomIntegration_Part.Tests
         }
 
         [Fact]
+        public void CallManagerSelector_NativeBtSetAfterAnEarlyDefaultReachesTheManagerInUse()
+        {
+            var selector = new CallManagerSelector();
+            Assert.Null(selector.Headset);
+            selector.UseNativeBt = true;
+            Assert.True(selector.UseNativeBt);
+        }
+
+        [Fact]
         public void WorkQueue_RunsInOrderAndPausesByTheReturnedDelayOrElseTheDefault()
         {
             var queue = IocContainer.Container.Resolve<IWorkQueue>();
