@@ -381,9 +381,9 @@ namespace ZoomIntegration_Part
                 DeviceGUID = info.GuidToString,
                 HeadsetProductID = info.PidToString,
                 DongleProductID = dongle != null ? string.Format("0x{0:X4}", dongle.ProductId) : null,
-                IsConnectedByDongle = dongle != null
+                IsInRange = true
             };
-            status.UpdateConnectionState(true);
+            status.UpdateConnectionState(dongle != null);
             status.StatusChanged += OnStatusChanged;
             Softphone?.ApiWrapper.NotifyBluetoothDeviceStatus(status);
 

@@ -433,14 +433,13 @@ namespace ZoomIntegration_Part
         /// </summary>
         public void UpdateConnectionState(bool isConnectedViaDongle)
         {
-            // This writes IsInRange and not IsConnectedByDongle, whatever the parameter name
-            // suggests. It also leaves LastUpdated untouched, unlike the property setters.
+            // This leaves LastUpdated untouched, unlike the property setters.
             lock (_lock)
             {
-                if (_isInRange != isConnectedViaDongle)
+                if (_isConnectedByDongle != isConnectedViaDongle)
                 {
-                    _isInRange = isConnectedViaDongle;
-                    OnStatusChanged(nameof(IsInRange), ConvertToString(isConnectedViaDongle));
+                    _isConnectedByDongle = isConnectedViaDongle;
+                    OnStatusChanged(nameof(IsConnectedByDongle), ConvertToString(isConnectedViaDongle));
                 }
             }
         }

@@ -91,6 +91,7 @@ namespace ZoomIntegration_Part.Tests
             var dongle = Headsets.AddDongle(RfDongle, 0x1234, 0x0380);
             var headset = World.AddHeadset("Evolve", "1", dongle);
             World.Until(() => ZoomClient.LastStatus.Contains($"dongle={RfDongle}"), "status sent");
+            Assert.Contains("inRange=1 byDongle=1", ZoomClient.LastStatus);
 
             headset.SetProperty("batteryLevel", new IntegerPropertyValue(55));
             dongle.SetProperty("bluetoothLinkQuality", new StringPropertyValue("high"));
