@@ -44,8 +44,8 @@ namespace ZoomIntegration_Part.Utilities
         private const int DIGCF_ALLCLASSES = 0x00000004;
 
         // Device property type codes (DEVPROPTYPE)
-        private const uint DEVPROP_TYPE_UINT32 = 0x00000006;
-        private const uint DEVPROP_TYPE_UINT64 = 0x00000007;
+        private const uint DEVPROP_TYPE_UINT32 = 0x00000007;
+        private const uint DEVPROP_TYPE_UINT64 = 0x00000009;
         private const uint DEVPROP_TYPE_GUID = 0x0000000D;
         private const uint DEVPROP_TYPE_STRING = 0x00000012;
 
