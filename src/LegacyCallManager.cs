@@ -150,7 +150,12 @@ namespace ZoomIntegration_Part
             }
             finally
             {
+                if (activeHeadset?.IsNativeBluetoothDevice == true)
+                {
+                    ActiveHeadsetAsVoipCallControl.VolumeNotification -= this.AudioEndpointVolume_OnVolumeNotification;
+                }
                 activeHeadset = null;
+                UseNativeBt = false;
                 semaphoreSlim.Release(logger, "LegacyCallManager.ResetHeadsetAsync");
             }
         }
@@ -177,7 +182,7 @@ namespace ZoomIntegration_Part
                     softphone = value;
                     if (softphone == null)
                     {
-                        SetActiveDeviceToIdleAsync();
+                        SetActiveDeviceToIdleAsync().GetAwaiter().GetResult();
                     }
                 }
                 catch (Exception ex)
@@ -207,7 +212,8 @@ namespace ZoomIntegration_Part
         /// legacyZoomState, and returns whether the caller still holds the semaphore. Callers must
         /// hold the semaphore on entry. When the off-hook or ring step runs, the lock is released
         /// before the device action so that action runs without it. The caller then releases again
-        /// only if the returned value is above zero.
+        /// only if the returned value is above zero, so an exception after the release is logged
+        /// here and not thrown.
         /// </summary>
         private async Task<int> InitializeDeviceCallStateAsync(bool handleHookOnFailed)
         {
@@ -232,71 +238,78 @@ namespace ZoomIntegration_Part
             // before releasing again.
             int SemaphoreUsageCount = 1;
 
-            // When called from the hook-on-failed timer, open calls on the device are kept,
-            // because the device is being put back off hook rather than reset from scratch.
-            if (!activeHeadset.IsNativeBluetoothDevice && !handleHookOnFailed)
+            try
             {
-                await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(ignoreOnHookEvents: false);
-            }
-
-            if (legacyZoomState.offHook)
-            {
-                // The action is chosen while the lock is held, so it sees a consistent state. It
-                // runs only after the lock is released, because a device call can take long and
-                // can raise events that need the same lock.
-                Func<Task> action = SoftphoneOffHookGetAction();
-                SemaphoreUsageCount = semaphoreSlim.Release(logger, "LegacyCallManager.InitializeDeviceCallStateAsync");
-                if (action != null)
+                // When called from the hook-on-failed timer, open calls on the device are kept,
+                // because the device is being put back off hook rather than reset from scratch.
+                if (!activeHeadset.IsNativeBluetoothDevice && !handleHookOnFailed)
                 {
-                    await action();
-                    // For a native Bluetooth call that is only now being started, the system call
-                    // must be marked active and signal handling attached once the outgoing call
-                    // exists.
-                    if (activeHeadset != null && activeHeadset.IsNativeBluetoothDevice && meetingState == CallState.Ended)
+                    await ActiveHeadsetAsNonNativeBT.EndAllCallsAsync(ignoreOnHookEvents: false);
+                }
+
+                if (legacyZoomState.offHook)
+                {
+                    // The action is chosen while the lock is held, so it sees a consistent state. It
+                    // runs only after the lock is released, because a device call can take long and
+                    // can raise events that need the same lock.
+                    Func<Task> action = SoftphoneOffHookGetAction();
+                    SemaphoreUsageCount = semaphoreSlim.Release(logger, "LegacyCallManager.InitializeDeviceCallStateAsync");
+                    if (action != null)
                     {
-                        ActiveHeadsetAsVoipCallControl.VoipPhoneCall.NotifyCallActive();
+                        await action();
+                        // For a native Bluetooth call that is only now being started, the system call
+                        // must be marked active and signal handling attached once the outgoing call
+                        // exists.
+                        if (activeHeadset != null && activeHeadset.IsNativeBluetoothDevice && meetingState == CallState.Ended)
+                        {
+                            ActiveHeadsetAsVoipCallControl.VoipPhoneCall.NotifyCallActive();
 
-                        activeHeadset.SetSignalHandler();
+                            activeHeadset.SetSignalHandler();
 
+                        }
+
+                        meetingState = CallState.InProgress;
+                    }
+                }
+
+                // Mute and hold are pushed to the device here only for vendor headsets. For native
+                // Bluetooth devices, mute goes through the endpoint volume and the system call
+                // instead.
+                if (!activeHeadset.IsNativeBluetoothDevice)
+                {
+                    if (legacyZoomState.mute)
+                    {
+                        await activeHeadset.SetMicrophoneMuteAsync(true);
                     }
 
-                    meetingState = CallState.InProgress;
+                    if (legacyZoomState.hold)
+                    {
+                        await SoftphoneHoldCallAsync();
+                    }
+                }
+
+                if (legacyZoomState.ring)
+                {
+                    Func<Task<bool>> action = SoftphoneRingOnGetAction(out string deviceId);
+                    // Release only if the off-hook branch has not already done it, so the lock is
+                    // released at most once on this path.
+                    if (SemaphoreUsageCount > 0)
+                    {
+                        SemaphoreUsageCount = semaphoreSlim.Release(logger, "LegacyCallManager.InitializeDeviceCallStateAsync");
+                    }
+                    await SoftphoneRingOnDoActionAsync(action, deviceId);
+                }
+
+                // Hold has no meaning without an off-hook call, so it is cleared to stop a later
+                // re-sync from putting an idle device on hold.
+                if (!legacyZoomState.offHook)
+                {
+                    legacyZoomState.hold = false;
                 }
             }
-
-            // Mute and hold are pushed to the device here only for vendor headsets. For native
-            // Bluetooth devices, mute goes through the endpoint volume and the system call
-            // instead.
-            if (!activeHeadset.IsNativeBluetoothDevice)
+            catch (Exception ex) when (SemaphoreUsageCount < 1)
             {
-                if (legacyZoomState.mute)
-                {
-                    await activeHeadset.SetMicrophoneMuteAsync(true);
-                }
-
-                if (legacyZoomState.hold)
-                {
-                    await SoftphoneHoldCallAsync();
-                }
-            }
-
-            if (legacyZoomState.ring)
-            {
-                Func<Task<bool>> action = SoftphoneRingOnGetAction(out string deviceId);
-                // Release only if the off-hook branch has not already done it, so the lock is
-                // released at most once on this path.
-                if (SemaphoreUsageCount > 0)
-                {
-                    SemaphoreUsageCount = semaphoreSlim.Release(logger, "LegacyCallManager.InitializeDeviceCallStateAsync");
-                }
-                await SoftphoneRingOnDoActionAsync(action, deviceId);
-            }
-
-            // Hold has no meaning without an off-hook call, so it is cleared to stop a later
-            // re-sync from putting an idle device on hold.
-            if (!legacyZoomState.offHook)
-            {
-                legacyZoomState.hold = false;
+                LoggingHelper.Log(logger, "Exception: " + ex.Message, LegacyCallManager.ClassName, "InitializeDeviceCallStateAsync");
             }
 
             return SemaphoreUsageCount;
@@ -729,6 +742,7 @@ namespace ZoomIntegration_Part
             if (softphone == null)
             {
                 LoggingHelper.Log(logger, "Warning: softphone is Null!", LegacyCallManager.ClassName, "FromHeadsetSwapRequestUpdate");
+                return;
             }
             await semaphoreSlim.WaitAsync(logger, "LegacyCallManager.FromHeadsetSwapRequestUpdate");
             try
@@ -1234,6 +1248,7 @@ namespace ZoomIntegration_Part
         {
             await semaphoreSlim.WaitAsync(logger, "LegacyCallManager.FromSoftphoneUnholdCallAsync");
             var delay = DELAY_HANDLING_NEXT_SOFTPHONE_CMD_AFTER_SETTING_DEVICE_UNHOLD;
+            int count = 1;
 
             LoggingHelper.Log(logger, "unhold (resume) call.", LegacyCallManager.ClassName, "FromSoftphoneUnholdCallAsync");
             try
@@ -1259,8 +1274,8 @@ namespace ZoomIntegration_Part
                 {
                     LoggingHelper.Log(logger, "no ongoing calls (on hold). Start outgoing call.", LegacyCallManager.ClassName, "FromSoftphoneUnholdCallAsync");
 
-                    semaphoreSlim.Release(logger, "LegacyCallManager.FromSoftphoneUnholdCallAsync");
-                    FromSoftphoneOffHookAsync();
+                    count = semaphoreSlim.Release(logger, "LegacyCallManager.FromSoftphoneUnholdCallAsync");
+                    await FromSoftphoneOffHookAsync();
                 }
             }
             catch (Exception ex)
@@ -1269,7 +1284,10 @@ namespace ZoomIntegration_Part
             }
             finally
             {
-                semaphoreSlim.Release(logger, "LegacyCallManager.FromSoftphoneUnholdCallAsync");
+                if (count != 0)
+                {
+                    semaphoreSlim.Release(logger, "LegacyCallManager.FromSoftphoneUnholdCallAsync");
+                }
             }
 
             return delay;
@@ -1308,7 +1326,7 @@ namespace ZoomIntegration_Part
 
                 if (activeHeadset.IsNativeBluetoothDevice)
                 {
-                    activeHeadset.EndCallAsync(meetingState);
+                    await activeHeadset.EndCallAsync(meetingState);
                     meetingState = CallState.Ended;
                 }
 
@@ -1456,7 +1474,7 @@ namespace ZoomIntegration_Part
             LoggingHelper.Log(logger, args.ToString() ?? "", LegacyCallManager.ClassName, "VoipPhoneCall_ResumeRequested");
 
             // The user has clicked the resume button in the call UX
-            softphone.UnholdCall();
+            softphone?.UnholdCall();
         }
 
         public void VoipPhoneCall_HoldRequested(Windows.ApplicationModel.Calls.CallStateChangeEventArgs args)
@@ -1464,7 +1482,7 @@ namespace ZoomIntegration_Part
             LoggingHelper.Log(logger, args.ToString() ?? "", LegacyCallManager.ClassName, "VoipPhoneCall_HoldRequested");
 
             // The user has clicked the hold button in the call UX
-            softphone.HoldCall();
+            softphone?.HoldCall();
         }
 
         public void VoipPhoneCall_RejectRequested(Windows.ApplicationModel.Calls.CallRejectEventArgs args)
@@ -1472,7 +1490,7 @@ namespace ZoomIntegration_Part
             LoggingHelper.Log(logger, args.ToString() ?? "", LegacyCallManager.ClassName, "VoipPhoneCall_RejectRequested");
 
             // The user has clicked decline in the call notification
-            softphone.EndCall();
+            softphone?.EndCall();
         }
 
         /// <summary>
