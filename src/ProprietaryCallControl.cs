@@ -67,6 +67,7 @@ namespace ZoomIntegration_Part
         private IDisposable unsubscriberMute = null;
         private IDisposable unsubscriberOngoingCalls = null;
         private IDisposable unsubscriberSwap = null;
+        private IDisposable unsubscriberConnectionRemoved = null;
 
         /// <summary>
         /// A single-entry lock that orders device-update handlers, resets and the ignore setters
@@ -131,7 +132,7 @@ namespace ZoomIntegration_Part
             LoggingHelper.Log(Logger, "Subscribe for device signals of device = " + Device.Name, ClassName, nameof(SetSignalHandler));
 
             // Handling device state from Jabra
-            Device.ConnectionRemoved.Subscribe(connection =>
+            unsubscriberConnectionRemoved = Device.ConnectionRemoved.Subscribe(connection =>
             {
                 // The object is reset only when the connection used for call control is gone.
                 // Losing another path to the same headset keeps it active.
@@ -574,6 +575,9 @@ namespace ZoomIntegration_Part
 
             unsubscriberSwap?.Dispose();
             unsubscriberSwap = null;
+
+            unsubscriberConnectionRemoved?.Dispose();
+            unsubscriberConnectionRemoved = null;
         }
 		#endregion
 

@@ -34,15 +34,19 @@ namespace ZoomIntegration_Part
         public static int Release(this System.Threading.SemaphoreSlim semaphoreSlim, ILogger logger, string contextInfo)
         {
             int semaphoreCount = 0;
-            if (semaphoreSlim.CurrentCount < 1)
+            // The check and the release are one step, so two releases at once free it only once.
+            lock (semaphoreSlim)
             {
-                semaphoreCount = semaphoreSlim.Release();
-                LoggingHelper.Log(logger, $"{contextInfo} - semaphore released");
-            }
-            else
-            {
-                LoggingHelper.Log(logger, contextInfo + " - semaphore already released");
-                semaphoreCount = semaphoreSlim.CurrentCount;
+                if (semaphoreSlim.CurrentCount < 1)
+                {
+                    semaphoreCount = semaphoreSlim.Release();
+                    LoggingHelper.Log(logger, $"{contextInfo} - semaphore released");
+                }
+                else
+                {
+                    LoggingHelper.Log(logger, contextInfo + " - semaphore already released");
+                    semaphoreCount = semaphoreSlim.CurrentCount;
+                }
             }
 
             return semaphoreCount;

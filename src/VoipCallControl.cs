@@ -258,7 +258,7 @@ namespace ZoomIntegration_Part
                 LoggingHelper.Log(Logger, $"Unsubscribed from OnVolumeNotification for previous device {MMDevice}", ClassName);
             }
 
-            MMDeviceEnumerator MMDeviceEnumerator = new MMDeviceEnumerator();
+            using MMDeviceEnumerator MMDeviceEnumerator = new MMDeviceEnumerator();
             var audioEndpoints = MMDeviceEnumerator.EnumerateAudioEndPoints(DataFlow.Capture, NAudio.CoreAudioApi.DeviceState.Active);
             LoggingHelper.Log(Logger, "Enumerate audio endpoints:", ClassName);
             int i = 0;
