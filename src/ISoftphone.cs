@@ -1,5 +1,4 @@
 using System;
-using ZoomIntegration_Part;
 
 namespace ZoomIntegration_Part
 {

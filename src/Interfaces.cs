@@ -1,8 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices;
-using System.Threading.Tasks;
-using System.Threading.Tasks;
 using System.Threading.Tasks;
 using Jabra.NET.Sdk.Core.Types;
 using Jabra.NET.Sdk.Modules.EasyCallControl.Types;
@@ -13,7 +10,7 @@ namespace ZoomIntegration_Part
 {
     public interface ILogger
     {
-        void Write(string                  message);
+        void Write(string message);
     }
 
     /// <summary>

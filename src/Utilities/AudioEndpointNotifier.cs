@@ -1,7 +1,6 @@
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
 using System;
-using ZoomIntegration_Part.Utilities;
 
 namespace ZoomIntegration_Part.Utilities
 {

@@ -157,7 +157,7 @@ namespace ZoomIntegration_Part.Utilities
                                                 string bluetoothAddress,
                                                 ILogger logger)
         {
-            string                              normalizedAddress = BluetoothDeviceResolver.NormalizeAddress(bluetoothAddress);
+            string normalizedAddress = BluetoothDeviceResolver.NormalizeAddress(bluetoothAddress);
             LoggingHelper.Log(logger, $"Use Bluetooth address matching for '{normalizedAddress}'", ClassName, nameof(LookupAudioDeviceGuidByBluetoothAddress));
             // The SetupAPI enumeration runs once per lookup here, not once per endpoint.
             System.Collections.Generic.IReadOnlyDictionary<Guid, string> addressByContainer = BluetoothDeviceResolver.GetAddressesByContainerId(logger);
