@@ -201,26 +201,22 @@ namespace ZoomIntegration_Part
                     ClassName, nameof(StartRfQualityMonitoringAsync));
 
                 // Create property map for bluetoothLinkQuality from the DONGLE
-                var rfQualityPropertyName = BLUETOOTH_LINK_QUALITY_PROPERTY;
                 // CreateProperties takes an array of names, so a single name is wrapped in one.
-                var rfPropertiesToCreate = new[] { rfQualityPropertyName };
-
-                // Create properties from the DONGLE device
-                var dongleProperties = await propertyFactory.CreateProperties(dongleDevice, rfPropertiesToCreate);
+                var dongleProperties = await propertyFactory.CreateProperties(dongleDevice, new[] { BLUETOOTH_LINK_QUALITY_PROPERTY });
 
                 // Subscribe to bluetoothLinkQuality changes from the dongle
                 LoggingHelper.Log(logger, $"Observing bluetooth link quality on {dongleDevice.Name}", 
                     ClassName, nameof(StartRfQualityMonitoringAsync));
 
                 // Initial subscription to RF quality
-                var rfQualityWatcher = dongleProperties[rfQualityPropertyName].Watch;
+                var rfQualityWatcher = dongleProperties[BLUETOOTH_LINK_QUALITY_PROPERTY].Watch;
                 // Only this first subscription prints telemetry after each update. A subscription
                 // recreated on sound link online updates status without printing.
                 var rfQualityDisposable = rfQualityWatcher.Subscribe(
                     value =>
                     {
-                        LoggingHelper.Log(logger, $"[RFQualityChange] {dongleDevice.Name}: Received {rfQualityPropertyName}: {value}");
-                        UpdateStatusFromProperty(rfQualityPropertyName, value, status, headsetDevice);
+                        LoggingHelper.Log(logger, $"[RFQualityChange] {dongleDevice.Name}: Received {BLUETOOTH_LINK_QUALITY_PROPERTY}: {value}");
+                        UpdateStatusFromProperty(BLUETOOTH_LINK_QUALITY_PROPERTY, value, status, headsetDevice);
                         status.PrintTelemetryData();
                     },
                     ex => LoggingHelper.Log(logger, $"[RFQualityError] Error observing bluetoothLinkQuality on {dongleDevice.Name}: {ex.Message}")
@@ -233,20 +229,16 @@ namespace ZoomIntegration_Part
                 subscriptions.Add(rfQualityDisposable);
 
                 // Create property map for soundLinkOnline from the HEADSET
-                var soundLinkPropertyName = SOUND_LINK_ONLINE_PROPERTY;
                 // The sound link property comes from the headset, while link quality comes from
                 // the dongle.
-                var slPropertiesToCreate = new[] { soundLinkPropertyName };
-
-                // Create properties from the HEADSET device
-                var headsetProperties = await propertyFactory.CreateProperties(headsetDevice, slPropertiesToCreate);
+                var headsetProperties = await propertyFactory.CreateProperties(headsetDevice, new[] { SOUND_LINK_ONLINE_PROPERTY });
 
                 // Track sound link subscription separately (no recreation needed)
-                var soundLinkWatcher = headsetProperties[soundLinkPropertyName].Watch;
+                var soundLinkWatcher = headsetProperties[SOUND_LINK_ONLINE_PROPERTY].Watch;
                 var originalSoundLinkDisposable = soundLinkWatcher.Subscribe(
                     value =>
                     {
-                        LoggingHelper.Log(logger, $"[SoundLinkChange] {headsetDevice.Name}: Received {soundLinkPropertyName}: {value}");
+                        LoggingHelper.Log(logger, $"[SoundLinkChange] {headsetDevice.Name}: Received {SOUND_LINK_ONLINE_PROPERTY}: {value}");
 
                         // Check if soundLinkOnline indicates sound link is available
                         if (value.ToString().Equals("true", StringComparison.OrdinalIgnoreCase))
@@ -268,8 +260,8 @@ namespace ZoomIntegration_Part
                             rfQualityDisposable = rfQualityWatcher.Subscribe(
                                 rfValue =>
                                 {
-                                    LoggingHelper.Log(logger, $"[RFQualityChange] {dongleDevice.Name}: Received {rfQualityPropertyName}: {rfValue}");
-                                    UpdateStatusFromProperty(rfQualityPropertyName, rfValue, status, headsetDevice);
+                                    LoggingHelper.Log(logger, $"[RFQualityChange] {dongleDevice.Name}: Received {BLUETOOTH_LINK_QUALITY_PROPERTY}: {rfValue}");
+                                    UpdateStatusFromProperty(BLUETOOTH_LINK_QUALITY_PROPERTY, rfValue, status, headsetDevice);
                                 },
                                 ex => LoggingHelper.Log(logger, $"[RFQualityError] Error observing bluetoothLinkQuality on {dongleDevice.Name}: {ex.Message}")
                             );

@@ -615,17 +615,17 @@ namespace ZoomIntegration_Part
 
                 if (muteRequestedFromDevice != null)
                 {
-                    bool muteState_ = muteRequestedFromDevice.Value;
+                    bool mute = muteRequestedFromDevice.Value;
 
-                    if (muteState_ == legacyZoomState.mute)
+                    if (mute == legacyZoomState.mute)
                     {
-                        LoggingHelper.Log(logger, "Both softphone and device already " + (muteState_ ? "muted" : "unmuted")
+                        LoggingHelper.Log(logger, "Both softphone and device already " + (mute ? "muted" : "unmuted")
                             + ". Skip mute update.", LegacyCallManager.ClassName, "FromHeadsetMuteUpdate");
                         return;
                     }
                     else
                     {
-                        LoggingHelper.Log(logger, "" + (muteState_ ? "MUTE" : "UNMUTE") + " requested from device. Softphone currently "
+                        LoggingHelper.Log(logger, "" + (mute ? "MUTE" : "UNMUTE") + " requested from device. Softphone currently "
                             + (legacyZoomState.mute ? "MUTED" : "UNMUTED"), LegacyCallManager.ClassName, "FromHeadsetMuteUpdate");
                     }
                 }
@@ -1107,7 +1107,7 @@ namespace ZoomIntegration_Part
         public async Task<int> FromSoftphoneRingOffAsync()
         {
             await semaphoreSlim.WaitAsync(logger, "LegacyCallManager.FromSoftphoneRingOffAsync");
-            int delay = 25;
+            int delay = DELAY_HANDLING_NEXT_SOFTPHONE_CMD_AFTER_SETTING_DEVICE_RING_OFF;
             try
             {
                 legacyZoomState.ring = false;
@@ -1344,7 +1344,7 @@ namespace ZoomIntegration_Part
                 }
                 else
                 {
-                    delayInMs = (long)SET_HEADSET_TO_OFF_HOOK_DELAY_MS - timeElapsedSinceLastOnHook;
+                    delayInMs = SET_HEADSET_TO_OFF_HOOK_DELAY_MS - timeElapsedSinceLastOnHook;
                 }
 
                 LoggingHelper.Log(logger, $"Start setHeadsetToOffHookTimer to {delayInMs} ms", LegacyCallManager.ClassName, "FromSoftphoneHookOnFailedAsync");

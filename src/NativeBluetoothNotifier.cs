@@ -44,18 +44,15 @@ namespace ZoomIntegration_Part
 
                 // Classic BT device hub
                 var classicHub = new BluetoothClassicDeviceHub();
-                // The Classic hub's events are reached through this cast to its generic base hub
-                // type, while the LE hub subscribes directly.
-                var classicHubBase = (GNAudio.DeviceApis.Bluetooth.Discovery.Uwp.BluetoothDeviceHub<GNAudio.DeviceApis.Bluetooth.Classic.BluetoothDevice, GNAudio.DeviceApis.Bluetooth.Classic.DeviceId>)classicHub;
-                classicHubBase.DeviceAdded += (sender, e) => OnClassicBtDeviceAdded(e.Device);
-                classicHubBase.DeviceRemoved += (sender, e) => OnBtDeviceRemoved(e.Device.Id);
+                classicHub.DeviceAdded += (sender, e) => OnClassicBtDeviceAdded(e.Device);
+                classicHub.DeviceRemoved += (sender, e) => OnBtDeviceRemoved(e.Device.Id);
 
                 // Start BT Classic discovery
                 classicHubTask = Task.Run(async () =>
                 {
                     try
                     {
-                        await classicHubBase.StartAsync();
+                        await classicHub.StartAsync();
                     }
                     catch (Exception ex)
                     {

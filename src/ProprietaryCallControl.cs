@@ -1164,12 +1164,11 @@ namespace ZoomIntegration_Part
         /// </summary>
         private async void IgnoreAllDeviceEventsForShortPeriod()
         {
-            long ingoreDeviceEventsMillisecs = IGNORE_DEVICE_EVENTS_MS;
-            await IgnoreOngoingCallsUpdateEventsForShortPeriodAsync(ingoreDeviceEventsMillisecs);
-            await IgnoreMuteEventsForShortPeriodAsync(ingoreDeviceEventsMillisecs);
-            await IgnoreHoldEventsForShortPeriodAsync(ingoreDeviceEventsMillisecs);
-            await IgnoreRingEventsForShortPeriodAsync(ingoreDeviceEventsMillisecs);
-            await IgnoreSwapRequestEventsForShortPeriodAsync(ingoreDeviceEventsMillisecs);
+            await IgnoreOngoingCallsUpdateEventsForShortPeriodAsync(IGNORE_DEVICE_EVENTS_MS);
+            await IgnoreMuteEventsForShortPeriodAsync(IGNORE_DEVICE_EVENTS_MS);
+            await IgnoreHoldEventsForShortPeriodAsync(IGNORE_DEVICE_EVENTS_MS);
+            await IgnoreRingEventsForShortPeriodAsync(IGNORE_DEVICE_EVENTS_MS);
+            await IgnoreSwapRequestEventsForShortPeriodAsync(IGNORE_DEVICE_EVENTS_MS);
         }
         #endregion
 

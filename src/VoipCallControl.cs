@@ -181,7 +181,6 @@ namespace ZoomIntegration_Part
         /// </summary>
         public override async Task<int> SetMicrophoneMuteAsync(bool mute)
         {
-            int res = 0;
             LoggingHelper.Log(Logger, $"mute: {mute}, device: " + MMDevice?.ToString(), ClassName);
             if (mute)
             {
@@ -193,7 +192,7 @@ namespace ZoomIntegration_Part
             }
             if (MMDevice != null)
                 MMDevice.AudioEndpointVolume.Mute = mute;
-            return res;
+            return 0;
         }
 
         public override Task EndCallAsync(CallState meetingState)
@@ -258,8 +257,8 @@ namespace ZoomIntegration_Part
                 LoggingHelper.Log(Logger, $"Unsubscribed from OnVolumeNotification for previous device {MMDevice}", ClassName);
             }
 
-            using MMDeviceEnumerator MMDeviceEnumerator = new MMDeviceEnumerator();
-            var audioEndpoints = MMDeviceEnumerator.EnumerateAudioEndPoints(DataFlow.Capture, NAudio.CoreAudioApi.DeviceState.Active);
+            using MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
+            var audioEndpoints = deviceEnumerator.EnumerateAudioEndPoints(DataFlow.Capture, NAudio.CoreAudioApi.DeviceState.Active);
             LoggingHelper.Log(Logger, "Enumerate audio endpoints:", ClassName);
             int i = 0;
             bool endpointFound = false;

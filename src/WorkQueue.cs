@@ -138,11 +138,9 @@ namespace ZoomIntegration_Part
                         // when several are queued.
                         await this.nextAction.WaitAsync(cancellationTokenSource.Token);
 
-                        QueueItem delayedAction = null;
-
                         // Blocks a pool thread until an item arrives or the token is cancelled,
                         // which raises OperationCanceledException and ends the loop.
-                        delayedAction = this.actionQueue.Take(this.cancellationTokenSource.Token);
+                        QueueItem delayedAction = this.actionQueue.Take(this.cancellationTokenSource.Token);
 
                         if (delayedAction != null)
                         {

@@ -198,9 +198,8 @@ namespace ZoomIntegration_Part
                 lock (_lock)
                 {
                     // The headset name wins, and the dongle name is used only when the headset
-                    // name is null. An empty headset name does not fall back. The trailing "??
-                    // null" changes nothing.
-                    return _deviceName ?? _dongleName ?? null;
+                    // name is null. An empty headset name does not fall back.
+                    return _deviceName ?? _dongleName;
                 }
             }
             set
@@ -633,11 +632,9 @@ namespace ZoomIntegration_Part
                 return boolVal ? "True" : "False";
             }
 
-            // A string here is never null because of the earlier check, so the ?? branch cannot be
-            // taken.
             if (value is string strVal)
             {
-                return strVal ?? "<null>";
+                return strVal;
             }
 
             // Numbers and everything else  

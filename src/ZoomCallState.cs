@@ -29,7 +29,7 @@ namespace ZoomIntegration_Part
     }
 
     /// <summary>
-    /// Represents the current state of a call, including determination and status flags.
+    /// Represents the current state of a call, including its call id and status flags.
     /// </summary>
     public class ZoomCallState
     {
@@ -48,7 +48,7 @@ namespace ZoomIntegration_Part
         /// <summary> Private backing field for Hold </summary>
         private bool _hold;
 
-        /// <summary> Get or set the determination id </summary>
+        /// <summary> Get or set the call id </summary>
         public string CallId { get; set; }
 
         /// <summary>

@@ -618,8 +618,6 @@ namespace ZoomIntegration_Part
 
             try
             {
-                bool heldState = false;
-
                 if (_ongoingCalls.Count == 0)
                 {
                     return false;
@@ -654,7 +652,7 @@ namespace ZoomIntegration_Part
                     }
                 }
 
-                return heldState;
+                return false;
             }
             finally
             {

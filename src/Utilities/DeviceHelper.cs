@@ -69,10 +69,10 @@ namespace ZoomIntegration_Part.Utilities
                 MMDevice device = endpoints[i];
                 try
                 {
-                    string str = device.DeviceFriendlyName;
+                    string friendlyName = device.DeviceFriendlyName;
                     string id = device.ID;
 
-                    LoggingHelper.Log(logger, $"[{i + 1}/{endpoints.Count}] Checking: '{str}'", ClassName, nameof(LookupAudioDeviceGuidByName));
+                    LoggingHelper.Log(logger, $"[{i + 1}/{endpoints.Count}] Checking: '{friendlyName}'", ClassName, nameof(LookupAudioDeviceGuidByName));
                     LoggingHelper.Log(logger, $"  ID: {id}", ClassName, nameof(LookupAudioDeviceGuidByName));
 
                     // Build search string for logging
@@ -88,8 +88,8 @@ namespace ZoomIntegration_Part.Utilities
                         if (!string.IsNullOrEmpty(name))
                         {
                             // Use IndexOf instead of Contains to get case-insensitive contains
-                            string larger = str.Length >= name.Length ? str : name;
-                            string smaller = str.Length < name.Length ? str : name;
+                            string larger = friendlyName.Length >= name.Length ? friendlyName : name;
+                            string smaller = friendlyName.Length < name.Length ? friendlyName : name;
 
                             if (!string.IsNullOrEmpty(smaller) && !string.IsNullOrEmpty(larger) && larger.IndexOf(smaller, StringComparison.OrdinalIgnoreCase) >= 0)
                             {
@@ -102,7 +102,7 @@ namespace ZoomIntegration_Part.Utilities
 
                     if (isMatch)
                     {
-                        LoggingHelper.Log(logger, $"MATCH FOUND: '{str}' matches search term '{matchedTerm}'", ClassName, nameof(LookupAudioDeviceGuidByName));
+                        LoggingHelper.Log(logger, $"MATCH FOUND: '{friendlyName}' matches search term '{matchedTerm}'", ClassName, nameof(LookupAudioDeviceGuidByName));
                         LoggingHelper.Log(logger, $"Device.ID: {id}", ClassName, nameof(LookupAudioDeviceGuidByName));
                         Guid guid = ExtractGuidFromDeviceId(id, logger);
 
@@ -110,12 +110,12 @@ namespace ZoomIntegration_Part.Utilities
                         // endpoints are still checked.
                         if (guid != Guid.Empty)
                         {
-                            LoggingHelper.Log(logger, $"found GUID: {guid}, DeviceFriendlyName: {str}", ClassName, nameof(LookupAudioDeviceGuidByName));
-                            return (guid, str);
+                            LoggingHelper.Log(logger, $"found GUID: {guid}, DeviceFriendlyName: {friendlyName}", ClassName, nameof(LookupAudioDeviceGuidByName));
+                            return (guid, friendlyName);
                         }
                         else
                         {
-                            LoggingHelper.Log(logger, $"WARNING: Match found but GUID extraction failed for {str}", ClassName, nameof(LookupAudioDeviceGuidByName));
+                            LoggingHelper.Log(logger, $"WARNING: Match found but GUID extraction failed for {friendlyName}", ClassName, nameof(LookupAudioDeviceGuidByName));
                         }
                     }
                     else
@@ -139,10 +139,10 @@ namespace ZoomIntegration_Part.Utilities
             // The GUID is taken from the last '{' to the end of the ID, so an ID like
             // "{0.0.0.00000000}.{guid}" yields the trailing GUID; with no '{', or with text after
             // the closing brace, the result is Guid.Empty.
-            int endGuidIndex = deviceId?.LastIndexOf('{') ?? -1;
+            int guidStartIndex = deviceId?.LastIndexOf('{') ?? -1;
             Guid guid = Guid.Empty;
-            if (deviceId != null && endGuidIndex >= 0)
-                Guid.TryParseExact(deviceId.Substring(endGuidIndex), "B", out guid);
+            if (deviceId != null && guidStartIndex >= 0)
+                Guid.TryParseExact(deviceId.Substring(guidStartIndex), "B", out guid);
             return guid;
 
 
@@ -167,9 +167,9 @@ namespace ZoomIntegration_Part.Utilities
                 MMDevice device = endpoints[i];
                 try
                 {
-                    if (BluetoothDeviceResolver.TryGetBluetoothAddress(device, addressByContainer, logger, out string str))
+                    if (BluetoothDeviceResolver.TryGetBluetoothAddress(device, addressByContainer, logger, out string address))
                     {
-                        string endpointAddress = BluetoothDeviceResolver.NormalizeAddress(str);
+                        string endpointAddress = BluetoothDeviceResolver.NormalizeAddress(address);
                         // Both sides were already upper-cased by NormalizeAddress; the ignore-case
                         // comparison only adds a margin.
                         if (endpointAddress.Equals(normalizedAddress, StringComparison.OrdinalIgnoreCase))
@@ -177,7 +177,7 @@ namespace ZoomIntegration_Part.Utilities
                             string deviceName = device.DeviceFriendlyName;
                             string id = device.ID;
 
-                            LoggingHelper.Log(logger, $"MATCH FOUND by BT address: endpoint '{deviceName}' (address {str}) matches '{bluetoothAddress}'", ClassName, nameof(LookupAudioDeviceGuidByBluetoothAddress));
+                            LoggingHelper.Log(logger, $"MATCH FOUND by BT address: endpoint '{deviceName}' (address {address}) matches '{bluetoothAddress}'", ClassName, nameof(LookupAudioDeviceGuidByBluetoothAddress));
                             LoggingHelper.Log(logger, $"Device.ID: {id}", ClassName, nameof(LookupAudioDeviceGuidByBluetoothAddress));
                             Guid guid = ExtractGuidFromDeviceId(id, logger);
 
