@@ -507,7 +507,7 @@ namespace ZoomIntegration_Part
             {
                 try
                 {
-                    // BUGFIX: Wait for lock so not in the middle of another subscriber
+                    // Wait for lock so not in the middle of another subscriber
                     await semaphoreSlim.WaitAsync(Logger, $"{nameof(ProprietaryCallControl)}.{nameof(PostReset)} action Reset");
 
                     try
@@ -591,7 +591,7 @@ namespace ZoomIntegration_Part
                     LoggingHelper.Log(Logger, "WaitActiveDeviceSetAsync", ClassName, nameof(OnOngoingCallsUpdate));
                     await WaitActiveDeviceSetAsync();
 
-                    // BUGFIX: Wait for lock so not in the middle of another subscriber
+                    // Wait for lock so not in the middle of another subscriber
                     await semaphoreSlim.WaitAsync(Logger, $"{nameof(ProprietaryCallControl)}.{nameof(OnOngoingCallsUpdate)}");
 
                     LoggingHelper.Log(Logger, $"new number of ongoingCalls = {numCalls} (current value = {deviceState.OngoingCalls})", ClassName, nameof(OnOngoingCallsUpdate));

@@ -424,7 +424,7 @@ namespace ZoomIntegration_Part
             }
         }
 
-        // New methods for multicall DEVICE synchronization---------------------------------------------
+        // Methods for multicall DEVICE synchronization---------------------------------------------
 
         public bool IsSoftphoneIdle()
         {
