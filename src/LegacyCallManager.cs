@@ -102,8 +102,7 @@ namespace ZoomIntegration_Part
                         // Mute changes on the Windows audio endpoint of the native headset are
                         // mirrored to the softphone through
                         // AudioEndpointVolume_OnVolumeNotification.
-                        nativeDevice.VolumeNotification +=
-                            new NAudio.CoreAudioApi.AudioEndpointVolumeNotificationDelegate(AudioEndpointVolume_OnVolumeNotification);
+                        nativeDevice.VolumeNotification += AudioEndpointVolume_OnVolumeNotification;
                     }
                 }
             }
